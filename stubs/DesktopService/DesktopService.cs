@@ -1,6 +1,5 @@
 // Stand-in for the desktop service, a host program outside this project: it publishes a key beside
 // the helper, proves it holds the private half over the pipe and sends each request back as the reply.
-using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
